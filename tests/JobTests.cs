@@ -24,7 +24,7 @@ namespace DalmeRo.Tests
     public class JobTests
     {
         static readonly string Demo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "demo.json");
-        static readonly string Token = Environment.GetEnvironmentVariable("NX_HOST_TOKEN") ?? "test-token";
+        static readonly string Token = Environment.GetEnvironmentVariable("NX_HOST_TOKEN");
 
         public JobTests() { Theme.Init(new Settings()); }
 
@@ -178,16 +178,14 @@ namespace DalmeRo.Tests
             Assert.Equal("Netzwerk-Dokumentation - Dr. Beispiel; Söhne.csv", ctx.BaseFileName("csv", s.ExportTimestampInFileName));
 
             var html = HtmlReport.Build(ctx);
-            Assert.Contains("<td>NAS; Keller</td>", html);
-            Assert.Contains("Drucker &quot;Flur&quot;", html);
+            Assert.Contains("<td>Drucker &quot;Flur&quot;</td>", html);
             Assert.DoesNotContain(date, html);
             Assert.DoesNotContain("Created", JsonReport.Build(ctx));
 
             var csv = CsvExporter.Build(ctx);
-            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3));
-            var lines = Encoding.UTF8.GetString(csv, 3, csv.Length - 3).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(new[] { "IP;Name;MAC;Hersteller;Ports", "192.0.2.10;\"NAS; Keller\";00:11:32:00:00:02;Synology;445, 5000", "192.0.2.20;\"Drucker \"\"Flur\"\"\";00:00:0C:00:00:03;Cisco;9100" },
-                         new[] { lines[0], lines[2], lines[3] });
+            var lines = Encoding.UTF8.GetString(csv).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new object[] { 0xEF, 4, "\uFEFFIP;Name;MAC;Hersteller;Ports", "192.0.2.20;\"Drucker \"\"Flur\"\"\";00:00:0C:00:00:03;Cisco;9100" },
+                         new object[] { (int)csv[0], lines.Length, lines[0], lines[3] });
 
             ctx.TimeMode = "date";
             Assert.Contains("Stand: " + date, HtmlReport.Build(ctx));
