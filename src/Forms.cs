@@ -1,8 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -85,7 +84,7 @@ namespace DalmeRo.UI
             ctx.TimeMode = timeMode.SelectedIndex == 1 ? "date" : timeMode.SelectedIndex == 2 ? "none" : "datetime";
             bool ts = settings.ExportTimestampInFileName;
 
-            var atts = new System.Collections.Generic.List<Attachment>();
+            var atts = new List<Attachment>();
             var utf8 = new UTF8Encoding(false);
             if (html.Checked)
                 atts.Add(new Attachment { FileName = ctx.BaseFileName("html", ts),
