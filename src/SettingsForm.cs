@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -203,7 +204,7 @@ namespace DalmeRo.UI
             var dir = g.Text("Datenordner", AppInfo.DataDir);
             dir.ReadOnly = true;
             var open = Theme.SecondaryButton("Öffnen");
-            open.Click += (a, b) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + AppInfo.DataDir + "\"") { UseShellExecute = true });
+            open.Click += (a, b) => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + AppInfo.DataDir + "\"") { UseShellExecute = true });
             g.Row("", open);
             g.Note("Portabler Modus: Liegt neben der EXE ein Ordner „TELLETRA-Data“ (bzw. ist der Ordner beschreibbar), werden alle Daten dort gespeichert – ideal für USB-Sticks. Installiert: Daten unter %APPDATA%\\TELLETRA-Tools\\IP-Scanner.");
 

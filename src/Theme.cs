@@ -56,7 +56,7 @@ namespace DalmeRo.UI
             if (Ui == null)
             {
                 Ui = new Font("Segoe UI", 9F);
-                UiBold = new Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold);
+                UiBold = new Font("Segoe UI", 9F, FontStyle.Bold);
                 Small = new Font("Segoe UI", 8F);
                 Title = new Font("Segoe UI Semibold", 15F);
                 Subtitle = new Font("Segoe UI", 9F);
